@@ -173,7 +173,7 @@ public sealed class SetupForm : Form
 
     // ------------------------------------------------------------------
 
-    private string RetningsTekst() => _s.Retning == BridgeConfig.Retning.MettlerTilSics
+    private string RetningsTekst() => _s.Retning == BridgeConfig.Retning.SicsTilSbi
         ? "Mettler  →  Sartorius"
         : "Sartorius  →  Mettler";
 
@@ -238,7 +238,7 @@ public sealed class SetupForm : Form
     {
         // The two ports always get opposite parity: the Mettler side uses no parity and the
         // Sartorius side uses odd, at 9600 baud, 8 data bits, 1 stop bit and no handshake.
-        if (_s.Retning == BridgeConfig.Retning.MettlerTilSics)
+        if (_s.Retning == BridgeConfig.Retning.SicsTilSbi)
         {
             // Mettler haandholdte vaegte (klassisk MT-SICS, RS-232): ingen paritet, 1 stopbit
             _weightPort.SetDefaults(9600, Parity.None, 8, StopBits.One, Handshake.None);
@@ -277,7 +277,7 @@ public sealed class SetupForm : Form
             // on the weight port is then the Mettler one; fallback to the other dialect stays
             // allowed.
             var mtFirst = _s.Retning == BridgeConfig.Retning.SbiTilSics;
-            var result = await IdentityProbe.ReadAsync(weightSettings, mtFirst, allowFallback: true, cts.Token);
+            var result = await IdentityProbe.ReadAsync(weightSettings, mtFirst, bothProtocols: true, cts.Token);
 
             // A null result means no dialect got an answer; the identity fields keep their
             // previous values.

@@ -152,7 +152,9 @@ public sealed class BridgeEngine : IDisposable
         L($"{retning} [{data.Length}]  {tekst}   |  {hex}");
     }
 
-    private string RetningsTekst() => _cfg.Direction switch
+    private string RetningsTekst() => RetningsTekst(_cfg.Direction);
+
+    public static string RetningsTekst(BridgeConfig.Retning retning) => retning switch
     {
         BridgeConfig.Retning.SbiTilSics => "Sartorius SBI  ->  Mettler SICS",
         BridgeConfig.Retning.SicsTilSbi => "Mettler SICS  ->  Sartorius SBI",
@@ -208,7 +210,7 @@ public sealed class BridgeEngine : IDisposable
                 if (_latest.Stable && !varStabil)
                 {
                     var cl = _client;
-                    if (cl != null) SendToClient(cl, SicsCodec.FormatWeight(_latest, echoed: false));
+                    if (cl != null) SendToClient(cl, SicsCodec.FormatWeight(_latest, allowDynamic: false));
                 }
                 varStabil = _latest.Stable;
             }
@@ -296,7 +298,7 @@ public sealed class BridgeEngine : IDisposable
             if (_streaming && Environment.TickCount64 - sidsteStream > 200)
             {
                 var r = _latest;
-                if (r != null) SendToClient(cl, SicsCodec.FormatWeight(r, echoed: true), ekko: false);
+                if (r != null) SendToClient(cl, SicsCodec.FormatWeight(r, allowDynamic: true), ekko: false);
                 sidsteStream = Environment.TickCount64;
             }
             await Task.Delay(20, ct);
@@ -321,14 +323,14 @@ public sealed class BridgeEngine : IDisposable
             case SicsCodec.Kind.SendImmediate:
                 _streaming = false;
                 // With no reading yet the client gets a busy reply rather than no reply.
-                SendToClient(cl, _latest is { } r0 ? SicsCodec.FormatWeight(r0, echoed: true) : SicsCodec.Busy());
+                SendToClient(cl, _latest is { } r0 ? SicsCodec.FormatWeight(r0, allowDynamic: true) : SicsCodec.Busy());
                 break;
             case SicsCodec.Kind.SendStable:
                 _streaming = false;
                 // Waits up to 8 s for a stable reading; on timeout the latest unstable reading is
                 // sent, and Busy only if there is none.
                 var stabil = await WaitForStable(ct, timeoutMs: 8000);
-                SendToClient(cl, stabil is { } r1 ? SicsCodec.FormatWeight(r1, echoed: false) : SicsCodec.Busy());
+                SendToClient(cl, stabil is { } r1 ? SicsCodec.FormatWeight(r1, allowDynamic: false) : SicsCodec.Busy());
                 break;
             case SicsCodec.Kind.SendRepeat:
                 _streaming = true;
