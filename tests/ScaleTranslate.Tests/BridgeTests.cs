@@ -33,8 +33,12 @@ public class BridgeTests
         var weight = "+    1.234 g\r\n";
         using var fake = new FakeDevice(scale.Sim, (_, cmd) => cmd == "\u001bP" ? weight : null);
         using var engine = NewEngine(BridgeConfig.Retning.SbiTilSics, scale, client);
+        WeightReading? first = null;
+        engine.WeightUpdated += r => first ??= r;
         await engine.StartAsync();
 
+        // The scale is polled with ESC P; before any weight, SI would get S I.
+        await VirtualLine.Until(() => first is { Value: 1.234m, Stable: false }, "no weight from the scale");
         await Ask(client, "SI\r\n", @"S [SD]      1\.234 g\r\n");
         await Ask(client, "S\r\n", "S S      1.234 g\r\n");
         await Ask(client, "I4\r\n", "I4 A \"0012345\"\r\n");
