@@ -30,7 +30,7 @@ public class SerialPortLibraryClass
     public object? getPorts(SerialPortType type)
     {
         var ports = Read();
-        return ports.Count == 0 ? null : ports.Keys.Select(p => (object)new BridgePortDevice(p)).ToArray();
+        return ports.Count == 0 ? null : ports.Select(kv => (object)new BridgePortDevice(kv.Key, kv.Value)).ToArray();
     }
 
     public IBridgePortDevice createBridgePort(int port, object? options)
@@ -40,10 +40,10 @@ public class SerialPortLibraryClass
             throw new InvalidOperationException($"COM{port} findes allerede eller er ugyldig.");
         ports[(uint)port] = 0;
         Write(ports);
-        return new BridgePortDevice((uint)port);
+        return new BridgePortDevice((uint)port, 0);
     }
 
-    internal static Dictionary<uint, uint> Read()
+    private static Dictionary<uint, uint> Read()
     {
         var ports = new Dictionary<uint, uint>();
         if (!File.Exists(FilePath)) return ports;
@@ -56,7 +56,7 @@ public class SerialPortLibraryClass
         return ports;
     }
 
-    internal static void Write(Dictionary<uint, uint> ports)
+    private static void Write(Dictionary<uint, uint> ports)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
         File.WriteAllLines(FilePath, ports.Select(kv => $"{kv.Key} {kv.Value}"));
@@ -64,20 +64,27 @@ public class SerialPortLibraryClass
 
     private sealed class BridgePortDevice : IBridgePortDevice
     {
-        public BridgePortDevice(uint port) => this.port = port;
+        private uint _bridgePort;
+
+        public BridgePortDevice(uint port, uint bridgePort)
+        {
+            this.port = port;
+            _bridgePort = bridgePort;
+        }
 
         public uint port { get; }
         public bool isLocal => true;
 
         public uint bridgePort
         {
-            get => Read().TryGetValue(port, out var b) ? b : 0;
+            get => _bridgePort;
             set
             {
                 var ports = Read();
                 if (!ports.ContainsKey(port)) throw new InvalidOperationException($"COM{port} findes ikke.");
                 ports[port] = value;
                 Write(ports);
+                _bridgePort = value;
             }
         }
 
