@@ -21,8 +21,9 @@ public class BridgeTests
     {
         client.Sim.Clear();
         client.Sim.SendText(send);
-        await VirtualLine.Until(() => Regex.IsMatch(client.Sim.SnapshotText(), expect), $"no {expect} after {send.Trim()}");
-        return client.Sim.SnapshotText();
+        var reply = await client.Sim.WaitForTextAsync(t => Regex.IsMatch(t, expect), 15000, CancellationToken.None);
+        Assert.Matches(expect, reply);
+        return reply;
     }
 
     [Fact]
