@@ -1,5 +1,9 @@
 using System.Runtime.CompilerServices;
 
+// The program's own waits (1.2 s an identity field) are fixed, and one was once missed in a CI run
+// with every test running side by side on two cores; the tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace IxdeRix.Tests;
 
 internal static class TestSetup
