@@ -358,7 +358,8 @@ public sealed class BridgeEngine : IDisposable
                 SendToClient(cl, SicsCodec.TareAck(0m, _latest?.Unit ?? "g"));
                 break;
             case SicsCodec.Kind.ClearTare:
-                SendToClient(cl, "TA A\r\n");
+                // SBI has no clear-tare command to forward, so TAC is answered as not executable.
+                SendToClient(cl, "TAC I\r\n");
                 break;
 
             case SicsCodec.Kind.Reset:

@@ -73,6 +73,8 @@ public static class WeightFinder
             catch { } // ugyldig/optaget/ingen svar – naeste
         }
 
+        // A cancel during the last probe is swallowed above, so it is rethrown here.
+        ct.ThrowIfCancellationRequested();
         // Also reached when there are no COM ports at all, or when every port is virtual.
         return null;
     }

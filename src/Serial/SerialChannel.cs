@@ -83,9 +83,10 @@ public sealed class SerialChannel : IDisposable
                 try { port.Open(); return true; }
                 catch { return false; }
             });
-            // Result is only read once openTask has won the race, so it never blocks here.
-            if (await Task.WhenAny(openTask, Task.Delay(2000, ct)) == openTask
-                && openTask.Result)
+            // Result is only read once openTask has won the race, so it never blocks here. An
+            // earlier attempt that outran its wait may have opened the port meanwhile; that counts.
+            if ((await Task.WhenAny(openTask, Task.Delay(2000, ct)) == openTask
+                && openTask.Result) || port.IsOpen)
                 return;
             if (++forsoeg >= 2)
                 throw new System.IO.IOException("Kunne ikke aabne " + _settings.PortName);
@@ -103,14 +104,18 @@ public sealed class SerialChannel : IDisposable
         if (port is null || !port.IsOpen) return;
         try
         {
-            int n = port.BytesToRead;
-            if (n <= 0) return;
-            var tmp = new byte[n];
-            int read = port.Read(tmp, 0, n);
-            if (read <= 0) return;
-            // Bytes are appended under the lock because readers take and clear the buffer from
-            // other threads.
-            lock (_lock) { for (int i = 0; i < read; i++) _buffer.Add(tmp[i]); }
+            // Read and append under one lock: readers take and clear the buffer from other
+            // threads, and handlers may run side by side, so a read outside it could append out
+            // of order.
+            lock (_lock)
+            {
+                int n = port.BytesToRead;
+                if (n <= 0) return;
+                var tmp = new byte[n];
+                int read = port.Read(tmp, 0, n);
+                if (read <= 0) return;
+                for (int i = 0; i < read; i++) _buffer.Add(tmp[i]);
+            }
             // Raised outside the lock so handlers can call back into Take or Snapshot without
             // deadlock.
             DataArrived?.Invoke();

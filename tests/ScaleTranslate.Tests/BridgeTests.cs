@@ -47,6 +47,8 @@ public class BridgeTests
         await Ask(client, "I14 3\r\n", "I14 A 3 1 \"0012345\"\r\n");
         await Ask(client, "Z\r\n", "Z A\r\n");
         await Ask(client, "T\r\n", "T S          0 g\r\n");
+        // SBI has no clear-tare command, so TAC is answered as not executable.
+        await Ask(client, "TAC\r\n", "TAC I\r\n");
         await VirtualLine.Until(() => fake.Received.Contains("\u001bf3_") && fake.Received.Contains("\u001bf4_"), "zero and tare not forwarded");
         await Ask(client, "XYZ\r\n", "ES\r\n");
 
