@@ -80,13 +80,13 @@ public sealed class SerialChannel : IDisposable
             // wait.
             var openTask = Task.Run(() =>
             {
-                try { port.Open(); return true; }
-                catch { return false; }
+                try { port.Open(); }
+                catch { }
             });
-            // Result is only read once openTask has won the race, so it never blocks here. An
-            // earlier attempt that outran its wait may have opened the port meanwhile; that counts.
-            if ((await Task.WhenAny(openTask, Task.Delay(2000, ct)) == openTask
-                && openTask.Result) || port.IsOpen)
+            // The port itself says whether it opened, so an earlier attempt that outran its wait
+            // and opened the port meanwhile counts too.
+            await Task.WhenAny(openTask, Task.Delay(2000, ct));
+            if (port.IsOpen)
                 return;
             if (++forsoeg >= 2)
                 throw new System.IO.IOException("Kunne ikke aabne " + _settings.PortName);
