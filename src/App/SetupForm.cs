@@ -204,8 +204,8 @@ public sealed class SetupForm : Form
         // known pair, its own name is shown instead.
         if (!string.IsNullOrEmpty(_s.ClientPort.PortName))
         {
-            var bridge = HhdPortManager.ClientEndFor(_s.ClientPort.PortName) ?? _s.ClientPort.PortName;
-            _broInfo.Text = $"Klient-software forbinder til:  {bridge}";
+            var klientEnde = HhdPortManager.ClientEndFor(_s.ClientPort.PortName) ?? _s.ClientPort.PortName;
+            _broInfo.Text = $"Klient-software forbinder til:  {klientEnde}";
         }
     }
 
@@ -273,11 +273,11 @@ public sealed class SetupForm : Form
             // The whole probe, including any fallback to the second dialect, shares one 7 second
             // budget.
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(7));
-            // The MT-SICS dialect is tried first when the direction is SbiTilSics, since the scale
-            // on the weight port is then the Mettler one; fallback to the other dialect stays
+            // The SBI dialect is tried first when the direction is SbiTilSics, since the scale on
+            // the weight port is then the Sartorius one; fallback to the other dialect stays
             // allowed.
-            var mtFirst = _s.Retning == BridgeConfig.Retning.SbiTilSics;
-            var result = await IdentityProbe.ReadAsync(weightSettings, mtFirst, bothProtocols: true, cts.Token);
+            var sbiFoerst = _s.Retning == BridgeConfig.Retning.SbiTilSics;
+            var result = await IdentityProbe.ReadAsync(weightSettings, sbiFoerst, bothProtocols: true, cts.Token);
 
             // A null result means no dialect got an answer; the identity fields keep their
             // previous values.
@@ -327,17 +327,17 @@ public sealed class SetupForm : Form
             var par = HhdPortManager.ListPairs().FirstOrDefault();
             if (par is null)
             {
-                var (busy, frit) = HhdPortManager.FindFreeNumbers();
+                var (broNr, klientNr) = HhdPortManager.FindFreeNumbers();
                 if (HhdPortManager.IsAdmin())
                 {
-                    par = HhdPortManager.CreatePair(busy, frit);
+                    par = HhdPortManager.CreatePair(broNr, klientNr);
                 }
                 else
                 {
                     // The elevated copy runs on a worker thread because ElevateSelf blocks for up
                     // to 25 seconds while waiting for the child process, which would otherwise
                     // freeze the dialog.
-                    var ok = await Task.Run(() => ElevateSelf($"--create-port {busy} {frit}"));
+                    var ok = await Task.Run(() => ElevateSelf($"--create-port {broNr} {klientNr}"));
                     if (!ok)
                     {
                         MessageBox.Show("Kunne ikke oprette den virtuelle port.\n" +
@@ -347,9 +347,9 @@ public sealed class SetupForm : Form
                     }
 
                     // After an elevated create the new pair is looked up by its bridge end
-                    // "COM{busy}"; if the driver named it differently, the first listed pair is
+                    // "COM{broNr}"; if the driver named it differently, the first listed pair is
                     // taken instead.
-                    par = HhdPortManager.ListPairs().FirstOrDefault(p => p.BridgeEnd == $"COM{busy}")
+                    par = HhdPortManager.ListPairs().FirstOrDefault(p => p.BridgeEnd == $"COM{broNr}")
                           ?? HhdPortManager.ListPairs().FirstOrDefault();
                 }
             }

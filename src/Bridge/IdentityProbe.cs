@@ -103,7 +103,7 @@ public static class IdentityProbe
         ch.SendLine(cmd);
         // Returns on the first line that starts with the echoed command and a letter status, or
         // after 1.2 s with whatever text arrived.
-        var tekst = await ch.WaitForTextAsync(tekst_har_vaere_et_svar, timeoutMs: 1200, ct);
+        var tekst = await ch.WaitForTextAsync(ErEtSvar, timeoutMs: 1200, ct);
         foreach (var lin in tekst.Split(new[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries))
         {
             // "I2 A \"CP224\""  ->  "CP224"
@@ -119,7 +119,7 @@ public static class IdentityProbe
         }
         return "";
 
-        bool tekst_har_vaere_et_svar(string t) =>
+        bool ErEtSvar(string t) =>
             Regex.IsMatch(t, cmd + @"\s+[A-Za-z].*?(\r\n|\n)");
     }
 }

@@ -78,19 +78,19 @@ public static class HhdPortManager
         // Koblingen fremgaar af bridgePort-feltet paa hver lokale port:
         // port A har bridgePort = B og omvendt. Adskillelsen i "bridge" og "klient" er
         // kun navn - i parret er de ligeverdige.
-        var naburOf = new Dictionary<uint, uint>();
+        var naboTil = new Dictionary<uint, uint>();
         foreach (var o in ports)
-            if (o is IBridgePortDevice d && d.isLocal) naburOf[d.port] = d.bridgePort;
+            if (o is IBridgePortDevice d && d.isLocal) naboTil[d.port] = d.bridgePort;
 
         var brugt = new HashSet<uint>();
         // Sorting by port number makes the lower number the bridge end, e.g. COM20/COM21 gives
         // bridge COM20, client COM21.
-        foreach (var (a, b) in naburOf.OrderBy(k => k.Key))
+        foreach (var (a, b) in naboTil.OrderBy(k => k.Key))
         {
             if (brugt.Contains(a) || brugt.Contains(b)) continue;   // allerede skrevet
             // Only mutual links count: A must point to B and B back to A, otherwise the port is
             // skipped.
-            if (!naburOf.TryGetValue(b, out var c) || c != a) continue; // ikke et ordentligt par
+            if (!naboTil.TryGetValue(b, out var c) || c != a) continue; // ikke et ordentligt par
             brugt.Add(a); brugt.Add(b);
             par.Add(new VirtualPair($"COM{a}", $"COM{b}"));
         }
@@ -162,18 +162,18 @@ public static class HhdPortManager
     /// <summary>Find to ledige COM-numre til et nyt par.</summary>
     public static (int A, int B) FindFreeNumbers()
     {
-        var i_brug = new HashSet<int>();
+        var iBrug = new HashSet<int>();
         foreach (var n in System.IO.Ports.SerialPort.GetPortNames())
         {
             // Only the digits of each name are kept, e.g. "COM12" gives 12.
-            var delarray = new string(n.Where(char.IsDigit).ToArray());
-            if (int.TryParse(delarray, out var x)) i_brug.Add(x);
+            var cifre = new string(n.Where(char.IsDigit).ToArray());
+            if (int.TryParse(cifre, out var x)) iBrug.Add(x);
         }
         // Searching starts at COM20; b is the next free number above a, not necessarily a+1.
         int a = 20;
-        while (i_brug.Contains(a)) a++;
+        while (iBrug.Contains(a)) a++;
         int b = a + 1;
-        while (i_brug.Contains(b)) b++;
+        while (iBrug.Contains(b)) b++;
         return (a, b);
     }
 }

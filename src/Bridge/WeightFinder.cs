@@ -62,10 +62,10 @@ public static class WeightFinder
                 cts.CancelAfter(4_000);
 
                 // Alternativ opsaetning proeves kun, naar vaegten taler SBI.
-                var prøvAlternativ = retning == BridgeConfig.Retning.SbiTilSics;
+                var proevSbi = retning == BridgeConfig.Retning.SbiTilSics;
                 // Only an identity reply counts as a find. An open port that stays silent or
                 // answers garbage is skipped.
-                var id = await IdentityProbe.ReadAsync(s, prøvAlternativ, false, cts.Token);
+                var id = await IdentityProbe.ReadAsync(s, proevSbi, false, cts.Token);
 
                 if (id is not null)
                     return new Fund(com, s, id);
