@@ -398,7 +398,7 @@ public sealed class BridgeEngine : IDisposable
             // split into lines first.
             if (incoming.Length > 0)
             {
-                Raw("klient->bro", System.Text.Encoding.ASCII.GetString(incoming));
+                Raw("klient->bro", Encoding.ASCII.GetString(incoming));
                 var cmd = SbiCodec.MatchCommand(incoming);
                 switch (cmd)
                 {

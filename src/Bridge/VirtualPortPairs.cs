@@ -163,7 +163,7 @@ public static class HhdPortManager
     public static (int A, int B) FindFreeNumbers()
     {
         var iBrug = new HashSet<int>();
-        foreach (var n in System.IO.Ports.SerialPort.GetPortNames())
+        foreach (var n in SerialPort.GetPortNames())
         {
             // Only the digits of each name are kept, e.g. "COM12" gives 12.
             var cifre = new string(n.Where(char.IsDigit).ToArray());

@@ -28,7 +28,7 @@ public static class WeightFinder
         var virtuelle = HhdPortManager.VirtualPortNames();
 
         // De fysiske COM-porte Windows kender til. Ingen aabning – rene portnavne.
-        var coms = System.IO.Ports.SerialPort.GetPortNames()
+        var coms = SerialPort.GetPortNames()
             .Where(p => p.StartsWith("COM", StringComparison.OrdinalIgnoreCase))
             .Where(p => !virtuelle.Contains(p))
             .Distinct(StringComparer.OrdinalIgnoreCase)

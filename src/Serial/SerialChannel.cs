@@ -89,7 +89,7 @@ public sealed class SerialChannel : IDisposable
             if (port.IsOpen)
                 return;
             if (++forsoeg >= 2)
-                throw new System.IO.IOException("Kunne ikke aabne " + _settings.PortName);
+                throw new IOException("Kunne ikke aabne " + _settings.PortName);
             await Task.Delay(200, ct);
         }
     }
